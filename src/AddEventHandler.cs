@@ -51,6 +51,7 @@ namespace SOLVOFEN.SharePoint.STSExtensions
                         if (ex.GetBaseException().ToString().Contains("SPList")) { output += "List name specified is invalid or cannot be found."; }
                         if (ex.GetBaseException().ToString().Contains("Enum")) { output += "An invalid event type has been specified."; }
                         if (ex.GetBaseException().ToString().Contains("Could not load type")) { output += "An invalid class name has been specified."; }
+                        if (output.Length == 0) { output += ex.GetBaseException().Message; }
                     }
                 }
                 catch

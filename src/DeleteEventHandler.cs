@@ -71,6 +71,10 @@ namespace SOLVOFEN.SharePoint.STSExtensions
                     {
                         output += "List name specified is invalid or cannot be found.";
                     }
+                    if (output.Length == 0)
+                    {
+                        output += ex.GetBaseException().Message;
+                    }
                 }
             }
             else

@@ -37,7 +37,7 @@ namespace SOLVOFEN.SharePoint.STSExtensions.Tests
         {
             StringDictionary keyValues = new StringDictionary();
             string[] words = arguments.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-            for (int i = 0; i < words.Length; i += 2) keyValues[words[i]] = words[i + 1];
+            for (int i = 0; i < words.Length; i += 2) keyValues[words[i]] = words[i + 1].Trim('\'');
             Command(name).Run(name, keyValues, out string output);
             return output;
         }
@@ -96,6 +96,7 @@ namespace SOLVOFEN.SharePoint.STSExtensions.Tests
         [InlineData("addeventhandler", "eventtype ItemChecked", "An invalid event type has been specified.")]
         [InlineData("addeventhandler", "class NoSuchReceiver", "An invalid class name has been specified.")]
         [InlineData("addeventhandler", "assembly NoSuchAssembly", "Assembly name specified was not found in the GAC.")]
+        [InlineData("addeventhandler", "class ''", "The value cannot be an empty string. (Parameter 'name')")]
         [InlineData("listeventhandlers", "siteurl http://localhost/sites/other", "Site url specified is invalid or cannot be loaded.")]
         [InlineData("listeventhandlers", "listname Calendar", "List name specified is invalid or cannot be found.")]
         [InlineData("listeventhandlers", "listname Documents", "The list specified does not have any installed event handlers.")]
