@@ -12,8 +12,7 @@ namespace SOLVOFEN.SharePoint.STSExtensions
     {
         public string GetHelpMessage(string command)
         {
-            string helpMsg = "\r\t-siteurl <url>\r\n";
-            return helpMsg + "\t-listname <name>\r\n\t-assembly <name of GAC assembly>\r\n\t-class <class name>\r\n\t-eventtype <event receiver type>\r\n";
+            return "\r\t-siteurl <url>\r\n\t-listname <name>\r\n\t-assembly <name of GAC assembly>\r\n\t-class <class name>\r\n\t-eventtype <event receiver type>\r\n";
         }
 
         public int Run(string command, StringDictionary keyValues, out string output)

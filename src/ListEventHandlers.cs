@@ -11,8 +11,7 @@ namespace SOLVOFEN.SharePoint.STSExtensions
     {
         public string GetHelpMessage(string command)
         {
-            string helpMsg = "\r\t-siteurl <url>\r\n";
-            return helpMsg + "\t-listname <name>\r\n";
+            return "\r\t-siteurl <url>\r\n\t-listname <name>\r\n";
         }
 
         public int Run(string command, StringDictionary keyValues, out string output)
